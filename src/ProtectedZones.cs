@@ -5,6 +5,12 @@ using UnityEngine;
 
 namespace Tweaks
 {
+    internal enum ProtectedZoneKind
+    {
+        BossAltar,
+        Object
+    }
+
     internal readonly struct ProtectedZoneBlock
     {
         internal readonly ProtectedZoneKind Kind;
