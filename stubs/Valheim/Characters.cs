@@ -63,6 +63,8 @@ public class Player : Character
     public float m_maxPlaceDistance = 5f, m_maxInteractDistance = 5f, m_autoPickupRange = 2f;
     public float m_stamina, m_eitr, m_staminaRegenTimer, m_eitrRegenTimer;
 
+    public Player() => m_faction = Faction.Players;
+
     public override void Awake()
     {
         base.Awake();
