@@ -44,10 +44,11 @@ namespace UnityEngine
             GameObject copy = source.CloneTree(map, parent);
             copy.name = source.name + "(Clone)";
             if (position.HasValue) copy.transform.position = position.Value;
-            foreach (object clone in map.Values)
-                for (Type? type = clone.GetType(); type != null && type != typeof(Object); type = type.BaseType)
+            // References to objects inside the copied tree point at their copies, as in Unity.
+            foreach (Component clone in map.Values.OfType<Component>().Where(c => c is not Transform))
+                for (Type? type = clone.GetType(); type != typeof(Object); type = type.BaseType!)
                     foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (field.GetValue(clone) is object value && map.TryGetValue(value, out object? remapped) && clone is not Transform)
+                        if (field.GetValue(clone) is object value && map.TryGetValue(value, out object? remapped))
                             field.SetValue(clone, remapped);
             copy.Activate();
             return (T)map[original];
