@@ -135,13 +135,25 @@ public sealed class PlayerTests : WorldTest
     public void PlayerTuning_OriginalsSurviveSeveralChangesInARow()
     {
         Player.m_baseHP = 33f;
+        var belt = new SE_Stats { name = "BeltStrength", m_addMaxCarryWeight = 150f };
+        ObjectDB world = Spawn<ObjectDB>(setup: db => db.m_StatusEffects.Add(belt));
         TweaksPlugin.CE_PlayerBase_Enabled.Value = true;
         TweaksPlugin.CE_PlayerBase_Health.Value = 70f;
         TweaksPlugin.CE_PlayerBase_Health.Value = 90f;
         TweaksPlugin.CE_PlayerBase_Enabled.Value = false;
         TweaksPlugin.CE_PlayerBase_Enabled.Value = true;
         Assert.Equal(90f, Player.m_baseHP);
+        TweaksPlugin.CE_PlayerBase_MegingjordBonus.Value = 75f;
+
+        // The world is left; the belt effect is an asset that outlives it, and the section is changed at the menu.
+        UnityEngine.Object.Destroy(world.gameObject);
+        TweaksPlugin.CE_PlayerBase_MegingjordBonus.Value = 60f;
         TweaksPlugin.CE_PlayerBase_Enabled.Value = false;
-        Assert.Equal(33f, Player.m_baseHP);
+        Assert.Equal((33f, 150f), (Player.m_baseHP, belt.m_addMaxCarryWeight));
+        TweaksPlugin.CE_PlayerBase_Enabled.Value = true;
+        Spawn<ObjectDB>(setup: db => db.m_StatusEffects.Add(belt));
+        Assert.Equal(60f, belt.m_addMaxCarryWeight);
+        TweaksPlugin.CE_PlayerBase_Enabled.Value = false;
+        Assert.Equal(150f, belt.m_addMaxCarryWeight);
     }
 }

@@ -59,7 +59,7 @@ internal static class PlayerTuning
         {
             // ObjectDB is recreated with each world; a new effect starts without recorded originals.
             SE_Stats? effect = ObjectDB.instance == null ? null : ObjectDB.instance.GetStatusEffect(MegingjordEffect.GetStableHashCode()) as SE_Stats;
-            if (!ReferenceEquals(effect, _megingjord)) (_megingjord, _megingjordOriginal) = (effect, null);
+            if (effect != null && !ReferenceEquals(effect, _megingjord)) (_megingjord, _megingjordOriginal) = (effect, null);
         }
         SE_Stats? belt = _megingjord;
         if (belt == null) return;
