@@ -21,13 +21,13 @@ namespace Tweaks
         {
             _root = new GameObject("TweaksClock", typeof(RectTransform));
             var rect = (RectTransform)_root.transform;
-            rect.SetParent(hud.m_rootObject.transform);
+            rect.SetParent(hud.m_rootObject.transform, false);
             rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0.5f, 1f);
             rect.anchoredPosition = new Vector2(0f, -10f);
             _icon = new GameObject("Icon", typeof(RectTransform), typeof(Image)).GetComponent<Image>();
-            _icon.transform.SetParent(rect);
+            _icon.transform.SetParent(rect, false);
             _text = new GameObject("Text", typeof(RectTransform), typeof(Text)).GetComponent<Text>();
-            _text.transform.SetParent(rect);
+            _text.transform.SetParent(rect, false);
         }
 
         private static void Refresh(EnvMan environment)

@@ -236,6 +236,9 @@ namespace UnityEngine
             newParent?.m_children.Add(this);
         }
 
+        // The stand-in keeps no world layout, so whether the world position stays makes no difference here.
+        public void SetParent(Transform? newParent, bool worldPositionStays) => SetParent(newParent);
+
         internal override Component CloneFor(GameObject owner)
         {
             var clone = (Transform)base.CloneFor(owner);
