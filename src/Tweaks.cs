@@ -271,7 +271,7 @@ namespace Tweaks
             // remove obsolete settings from existing configs
             foreach (string removedKey in new[] { "08.09 - ColorDay", "08.10 - ColorGameTime", "08.11 - ColorRealTime" })
             {
-                Config.Bind("08 - ClockHud", removedKey, string.Empty, (ConfigDescription)null!);
+                Config.Bind("08 - ClockHud", removedKey, string.Empty);
                 Config.Remove(new ConfigDefinition("08 - ClockHud", removedKey));
             }
 
@@ -396,16 +396,16 @@ namespace Tweaks
 
         private void BindStructuresDamage()
         {
-            Config.Bind("17 - Structures", "17.03 - PreventHitDamage", false, (ConfigDescription)null!);
+            Config.Bind("17 - Structures", "17.03 - PreventHitDamage", false);
             Config.Remove(new ConfigDefinition("17 - Structures", "17.03 - PreventHitDamage"));
             foreach (string key in new[] { "19.01 - PreventRainAndWaterWear", "19.02 - CustomRain" })
             {
-            Config.Bind("19 - WeatherDamage", key, false, (ConfigDescription)null!);
+            Config.Bind("19 - WeatherDamage", key, false);
             Config.Remove(new ConfigDefinition("19 - WeatherDamage", key));
             }
             foreach (string key in new[] { "19.03 - DamagePercent", "19.04 - IntervalSeconds", "19.05 - MinimumHealthPercent" })
             {
-            Config.Bind("19 - WeatherDamage", key, 0f, (ConfigDescription)null!);
+            Config.Bind("19 - WeatherDamage", key, 0f);
             Config.Remove(new ConfigDefinition("19 - WeatherDamage", key));
             }
             CE_StructuresDamage_Enabled = Cfg("19 - StructuresDamage", "19.01 - Enabled", true,
@@ -525,7 +525,7 @@ namespace Tweaks
 
         private T ReadRemovedValue<T>(string section, string key, T fallback)
         {
-            T value = Config.Bind(section, key, fallback, (ConfigDescription)null!).Value;
+            T value = Config.Bind(section, key, fallback).Value;
             Config.Remove(new ConfigDefinition(section, key));
             return value;
         }

@@ -131,7 +131,7 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
 
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription? configDescription = null)
         {
             var definition = new ConfigDefinition(section, key);
             if (_entries.TryGetValue(definition, out ConfigEntryBase? bound)) return (ConfigEntry<T>)bound;
