@@ -1,3 +1,4 @@
+using BepInEx.Configuration;
 using HarmonyLib;
 using System;
 using System.Collections.Generic;
@@ -52,12 +53,12 @@ namespace Tweaks
             foreach (Skills.SkillType key in TweaksPlugin.CE_SkillGain.Keys)
                 size = Math.Max(size, (int)key + 1);
 
-            _multipliers = new BepInEx.Configuration.ConfigEntry<float>[size];
-            foreach (KeyValuePair<Skills.SkillType, BepInEx.Configuration.ConfigEntry<float>> entry in TweaksPlugin.CE_SkillGain)
+            _multipliers = new ConfigEntry<float>[size];
+            foreach (KeyValuePair<Skills.SkillType, ConfigEntry<float>> entry in TweaksPlugin.CE_SkillGain)
                 _multipliers[(int)entry.Key] = entry.Value;
         }
 
-        private static BepInEx.Configuration.ConfigEntry<float>[] _multipliers = Array.Empty<BepInEx.Configuration.ConfigEntry<float>>();
+        private static ConfigEntry<float>[] _multipliers = Array.Empty<ConfigEntry<float>>();
 
         private static float GetMultiplier(Skills.SkillType skill)
         {

@@ -6,6 +6,7 @@ using UnityEngine;
 using System.Collections;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using static Skills;
 using System.IO;
 using ServerSync;
@@ -47,7 +48,7 @@ namespace Tweaks
         internal static ConfigEntry<Character.Faction> CE_AllFaction_MistlandsMonsters = null!;
         internal static ConfigEntry<Character.Faction> CE_AllFaction_DeepNorth = null!;
 
-        // del
+        // trash
         internal static ConfigEntry<bool> CE_TrashOnDel_Enabled = null!;
         internal static ConfigEntry<KeyCode> CE_TrashOnDel_Key = null!;
         internal static ConfigEntry<bool> CE_TrashOnDel_Confirm = null!;
@@ -400,13 +401,13 @@ namespace Tweaks
             Config.Remove(new ConfigDefinition("17 - Structures", "17.03 - PreventHitDamage"));
             foreach (string key in new[] { "19.01 - PreventRainAndWaterWear", "19.02 - CustomRain" })
             {
-            Config.Bind("19 - WeatherDamage", key, false);
-            Config.Remove(new ConfigDefinition("19 - WeatherDamage", key));
+                Config.Bind("19 - WeatherDamage", key, false);
+                Config.Remove(new ConfigDefinition("19 - WeatherDamage", key));
             }
             foreach (string key in new[] { "19.03 - DamagePercent", "19.04 - IntervalSeconds", "19.05 - MinimumHealthPercent" })
             {
-            Config.Bind("19 - WeatherDamage", key, 0f);
-            Config.Remove(new ConfigDefinition("19 - WeatherDamage", key));
+                Config.Bind("19 - WeatherDamage", key, 0f);
+                Config.Remove(new ConfigDefinition("19 - WeatherDamage", key));
             }
             CE_StructuresDamage_Enabled = Cfg("19 - StructuresDamage", "19.01 - Enabled", true,
                 "Enables the building damage controls below. Structural support and vehicles use their own settings.");
@@ -610,7 +611,7 @@ namespace Tweaks
                 {
                     IncludeSubdirectories = false,
                     NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite,
-                    SynchronizingObject = BepInEx.ThreadingHelper.SynchronizingObject
+                    SynchronizingObject = ThreadingHelper.SynchronizingObject
                 };
                 _configWatcher.Changed += OnConfigFileChanged;
                 _configWatcher.Created += OnConfigFileChanged;
@@ -639,7 +640,7 @@ namespace Tweaks
         private void OnConfigFileChanged(object sender, FileSystemEventArgs args)
         {
             if (!_watcherReady) return;
-            _lastConfigWrite = System.Diagnostics.Stopwatch.GetTimestamp();
+            _lastConfigWrite = Stopwatch.GetTimestamp();
             if (_reloadScheduled) return;
             _reloadScheduled = true;
             StartCoroutine(ReloadConfigAfterQuietPeriod());
@@ -655,7 +656,7 @@ namespace Tweaks
                     while (_watcherReady && SecondsSinceLastWrite() < ConfigReloadQuietSeconds) yield return null;
                     if (!_watcherReady) yield break;
                     if (TryReloadConfig(attempt)) yield break;
-                    _lastConfigWrite = System.Diagnostics.Stopwatch.GetTimestamp();
+                    _lastConfigWrite = Stopwatch.GetTimestamp();
                 }
             }
             finally { _reloadScheduled = false; }
@@ -688,6 +689,6 @@ namespace Tweaks
         }
 
         private double SecondsSinceLastWrite() =>
-            (double)(System.Diagnostics.Stopwatch.GetTimestamp() - _lastConfigWrite) / System.Diagnostics.Stopwatch.Frequency;
+            (double)(Stopwatch.GetTimestamp() - _lastConfigWrite) / Stopwatch.Frequency;
     }
 }
