@@ -15,15 +15,15 @@ namespace Tweaks
             if (!TweaksPlugin.CE_SkillDeathLoss_Enabled.Value)
                 return false;
 
-            float deathPercentage = TweaksPlugin.CE_SkillDeathLoss_Factor.Value;
-            if (float.IsNaN(deathPercentage) || float.IsInfinity(deathPercentage))
+            float lossFraction = TweaksPlugin.CE_SkillDeathLoss_Factor.Value;
+            if (float.IsNaN(lossFraction) || float.IsInfinity(lossFraction))
                 return false;
 
-            float vanillaRate = Game.m_skillReductionRate;
-            if (float.IsNaN(vanillaRate) || float.IsInfinity(vanillaRate) || vanillaRate < 0f)
-                vanillaRate = 1f;
+            float worldRate = Game.m_skillReductionRate;
+            if (float.IsNaN(worldRate) || float.IsInfinity(worldRate) || worldRate < 0f)
+                worldRate = 1f;
 
-            factor = Mathf.Clamp01(Mathf.Clamp01(deathPercentage) * vanillaRate);
+            factor = Mathf.Clamp01(Mathf.Clamp01(lossFraction) * worldRate);
             return true;
         }
 
