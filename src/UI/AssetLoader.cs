@@ -23,7 +23,7 @@ namespace Tweaks
             {
                 Sprite sprite = bundle.LoadAsset<Sprite>(name);
                 if (sprite == null)
-                    TweaksPlugin.Log.LogWarning($"Sprite '{name}' was not found in 'Tweaks.assets.rd_tweaks'.");
+                    TweaksPlugin.Log.LogWarning($"Sprite '{name}' was not found in '{ResourceName}'.");
                 return sprite;
             }
             catch (Exception ex)
@@ -55,13 +55,13 @@ namespace Tweaks
                         stream.CopyTo(buffer);
                         _bundle = AssetBundle.LoadFromMemory(buffer.ToArray());
                         if (_bundle == null)
-                            TweaksPlugin.Log.LogWarning("Asset bundle 'Tweaks.assets.rd_tweaks' could not be loaded.");
+                            TweaksPlugin.Log.LogWarning($"Asset bundle '{ResourceName}' could not be loaded.");
                     }
                 }
             }
             catch (Exception ex)
             {
-                TweaksPlugin.Log.LogWarning($"Failed to load asset bundle 'Tweaks.assets.rd_tweaks': {ex.Message}");
+                TweaksPlugin.Log.LogWarning($"Failed to load asset bundle '{ResourceName}': {ex.Message}");
                 _bundle = null;
             }
 
