@@ -271,10 +271,7 @@ namespace Tweaks
 
             // remove obsolete settings from existing configs
             foreach (string removedKey in new[] { "08.09 - ColorDay", "08.10 - ColorGameTime", "08.11 - ColorRealTime" })
-            {
-                Config.Bind("08 - ClockHud", removedKey, string.Empty);
-                Config.Remove(new ConfigDefinition("08 - ClockHud", removedKey));
-            }
+                ReadRemovedValue("08 - ClockHud", removedKey, string.Empty);
 
             CE_ClockHud_ShowIcon = Cfg("08 - ClockHud", "08.12 - ShowIcon", true, "Shows the day/night icon.", false);
             CE_ClockHud_IconSize = Cfg("08 - ClockHud", "08.13 - IconSize", 34f, "Day/Night icon size in pixels.", false, new AcceptableValueRange<float>(8f, 128f));
@@ -397,18 +394,11 @@ namespace Tweaks
 
         private void BindStructuresDamage()
         {
-            Config.Bind("17 - Structures", "17.03 - PreventHitDamage", false);
-            Config.Remove(new ConfigDefinition("17 - Structures", "17.03 - PreventHitDamage"));
+            ReadRemovedValue("17 - Structures", "17.03 - PreventHitDamage", false);
             foreach (string key in new[] { "19.01 - PreventRainAndWaterWear", "19.02 - CustomRain" })
-            {
-                Config.Bind("19 - WeatherDamage", key, false);
-                Config.Remove(new ConfigDefinition("19 - WeatherDamage", key));
-            }
+                ReadRemovedValue("19 - WeatherDamage", key, false);
             foreach (string key in new[] { "19.03 - DamagePercent", "19.04 - IntervalSeconds", "19.05 - MinimumHealthPercent" })
-            {
-                Config.Bind("19 - WeatherDamage", key, 0f);
-                Config.Remove(new ConfigDefinition("19 - WeatherDamage", key));
-            }
+                ReadRemovedValue("19 - WeatherDamage", key, 0f);
             CE_StructuresDamage_Enabled = Cfg("19 - StructuresDamage", "19.01 - Enabled", true,
                 "Enables the building damage controls below. Structural support and vehicles use their own settings.");
             CE_StructuresDamage_PreventRainDamage = Cfg("19 - StructuresDamage", "19.02 - PreventRainDamage", true,
